@@ -7,14 +7,12 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Attributes.JetBrains;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Organization.Sections;
 using Resto.Front.Api.RennoZa.Logger;
 using Resto.Front.Api.RennoZa.Properties;
-using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.UI;
 
@@ -105,6 +103,13 @@ namespace Resto.Front.Api.RennoZa
 
                 subscriptions.Push(PluginContext.Notifications.OrderChanged
                     .Subscribe(triggers.OnOrderChanged));
+
+                // Hall layout changes only request a sync; the tables sync timer sends it.
+                subscriptions.Push(PluginContext.Notifications.TableChanged
+                    .Subscribe(_ => tablesSync.ScheduleSync()));
+
+                subscriptions.Push(PluginContext.Notifications.RestaurantSectionChanged
+                    .Subscribe(_ => tablesSync.ScheduleSync()));
 
                 subscriptions.Push(PluginContext.Notifications.NavigatingToPaymentScreen
                     .Subscribe(triggers.OnNavigatingToPaymentScreen));

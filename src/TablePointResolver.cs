@@ -7,13 +7,13 @@ namespace Resto.Front.Api.RennoZa
     internal static class TablePointResolver
     {
         /// <summary>
-        /// Only the first table of the order is used; an order with no tables gives an empty
-        /// string, never null.
+        /// Only the first table of the order is used; an order with no tables gives null, so no
+        /// robot scenario starts for it.
         /// </summary>
         public static string TryGetTablePoint(Resto.Front.Api.Data.Orders.IOrder order)
         {
             var tableGuid = order.Tables.FirstOrDefault()?.Id;
-            return tableGuid?.ToString() ?? String.Empty;
+            return tableGuid?.ToString();
         }
     }
 }

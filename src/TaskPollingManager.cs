@@ -202,7 +202,7 @@ namespace Resto.Front.Api.RennoZa
         /// <summary>
         /// Picks the first non-blank of alias, serial number and model, falling back to "Робот".
         /// </summary>
-        private static string DisplayRobotName(NeRobotInfo robot)
+        internal static string DisplayRobotName(NeRobotInfo robot)
         {
             if (!string.IsNullOrWhiteSpace(robot?.Alias))
                 return robot.Alias;

@@ -10,7 +10,6 @@ using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
-using Resto.Front.Api.Data.View;
 using Resto.Front.Api.OperationContexts;
 using Resto.Front.Api.RennoZa.Logger;
 using Resto.Front.Api.UI;
