@@ -131,7 +131,8 @@ namespace Resto.Front.Api.RennoZa.Tests
             var cleanup = t.Sent("POST v1/scenarios/clean-tables")[0];
             Assert.Equal(new[] { t.Table2.Id.ToString(), "WASHING_1" }, cleanup["destination_points"].AsArray().Select(p => (string)p));
             Assert.True((bool)cleanup["is_auto"]);
-            Thread.Sleep(300);
+            // The cleanup is tracked once the plug-in polls it.
+            Terminal.WaitFor(() => t.Ne.Requests.SkipWhile(r => !r.StartsWith("POST v1/scenarios/clean-tables")).Any(r => r.StartsWith("GET v1/tasks/")));
             t.Host.Close(t.Host.CreateOrder(t.Table2));
             Thread.Sleep(500);
             Assert.Single(t.Sent("POST v1/scenarios/clean-tables"));

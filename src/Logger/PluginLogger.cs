@@ -23,13 +23,15 @@ namespace Resto.Front.Api.RennoZa.Logger
         public void Error(string message, Exception ex) => PluginContext.Log.Error(Format(message, ex));
 
         public void WarnOrder(string message, IOrder order, Exception ex, string method) =>
-            Warn(OrderMessage(message, $"#{order?.Number} ({order?.Id})", method), ex);
+            Warn(OrderMessage(message, OrderText(order), method), ex);
 
         public void WarnOrder(string message, Guid orderId, Exception ex, string method) =>
             Warn(OrderMessage(message, orderId.ToString(), method), ex);
 
         public void ErrorOrder(string message, IOrder order, Exception ex, string method) =>
-            Error(OrderMessage(message, $"#{order?.Number} ({order?.Id})", method), ex);
+            Error(OrderMessage(message, OrderText(order), method), ex);
+
+        private static string OrderText(IOrder order) => $"#{order?.Number} ({order?.Id})";
 
         private static string OrderMessage(string message, string order, string method) => $"{method}: {message} [order {order}]";
 
