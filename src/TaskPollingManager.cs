@@ -100,9 +100,12 @@ namespace Resto.Front.Api.RennoZa
             {
                 int now = Environment.TickCount;
                 int until = Volatile.Read(ref throttledUntilTick);
-                // Wrap-safe comparison of TickCount; a value of 0 means no throttle.
+                // Wrap-safe comparison of TickCount; a value of 0 means no throttle. A pause that
+                // has passed is cleared, so the comparison cannot wrap negative again later.
                 if (until != 0 && unchecked(now - until) < 0)
                     return; // глобальный троттлинг из-за 429
+                if (until != 0)
+                    Volatile.Write(ref throttledUntilTick, 0);
 
                 var now1 = DateTimeOffset.UtcNow;
                 // Works on a copy so removals during the loop do not affect the iteration.
@@ -131,7 +134,7 @@ namespace Resto.Front.Api.RennoZa
 
                         // After NO_SUCH_TASK_EXCEPTION the task is removed, but any returned data
                         // is still processed below.
-                        if (statusEnv.Errors?.Count > 0)
+                        if (statusEnv?.Errors?.Count > 0)
                         {
                             _logger.Info($"NE task status response contains {statusEnv.Errors.Count} error(s)");
                             var error = statusEnv.Errors.FirstOrDefault();

@@ -37,6 +37,9 @@ namespace Resto.Front.Api.RennoZa
         // NE QR-chek task_id на заказ (чтобы вызвать qr-pay после фактической оплаты, ждём пока заказ закроется)
         private readonly ConcurrentDictionary<Guid, string> qrTasksByOrderId = new ConcurrentDictionary<Guid, string>();
 
+        // Столы, запрос авто-уборки которых ещё не вернулся из NE
+        private readonly ConcurrentDictionary<string, byte> cleanupStartingTables = new ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
+
         // Уже учтённые приготовленные блюда
         private List<Guid> cookedItems = new List<Guid>();
         /// <summary>
@@ -130,10 +133,7 @@ namespace Resto.Front.Api.RennoZa
                         };
 
                         var resp = await ne.CreateScenarioAsync("v1/scenarios/qr-scenario", req, CancellationToken.None).ConfigureAwait(false);
-                        // Errors are checked before resp is null-checked. The line after this
-                        // block uses resp?., but a null response would throw here first and fall
-                        // through to the warning in the catch.
-                        if (resp.Errors?.Count > 0)
+                        if (resp?.Errors?.Count > 0)
                         {
                             UiMessages.ToastError(resp.Errors[0].Message);
                             return;
@@ -185,7 +185,6 @@ namespace Resto.Front.Api.RennoZa
                             _logger.WarnOrder("Failed to confirm QR payment in NE", order, ex, nameof(OnOrderChanged));
                         }
                     });
-                    return;
                 }
 
                 // Авто уборка
@@ -193,9 +192,8 @@ namespace Resto.Front.Api.RennoZa
                 {
                     var tablePoint = TablePointResolver.TryGetTablePoint(order);
                     // Skips starting a second cleanup while a tracked cleanup task for this table
-                    // is still active. The check and the later Track call are not atomic, so two
-                    // close events arriving close together can both pass.
-                    if (tablePoint != null && !polling.HasActiveTaskForTable("cleanup", tablePoint!))
+                    // is still active, or while its cleanup request is still on its way to NE.
+                    if (tablePoint != null && !polling.HasActiveTaskForTable("cleanup", tablePoint!) && cleanupStartingTables.TryAdd(tablePoint!, 0))
                     {
                         _ = Task.Run(async () =>
                         {
@@ -217,6 +215,10 @@ namespace Resto.Front.Api.RennoZa
                             {
                                 _logger.WarnOrder("Failed to start auto cleanup in NE", order, ex, nameof(OnOrderChanged));
                                 UiMessages.ToastError("Не удалось запустить авто-уборку (сервер роботов недоступен).");
+                            }
+                            finally
+                            {
+                                cleanupStartingTables.TryRemove(tablePoint!, out _);
                             }
                         });
                     }

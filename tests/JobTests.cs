@@ -113,7 +113,7 @@ namespace Resto.Front.Api.RennoZa.Tests
         }
 
         [Fact]
-        public void ClosingConfirmsQrPaymentOrStartsOneAutoCleanup()
+        public void ClosingConfirmsQrPaymentAndStartsOneAutoCleanup()
         {
             using var t = new Terminal();
             var paid = t.Host.CreateOrder(t.Table1);
@@ -124,18 +124,20 @@ namespace Resto.Front.Api.RennoZa.Tests
             t.Host.Close(paid);
             Terminal.WaitFor(() => t.Sent("POST v1/scenarios/qr-pay").Count == 1);
             Assert.Equal(qrTaskId, (string)t.Sent("POST v1/scenarios/qr-pay")[0]["task_id"]);
-            Assert.Empty(t.Sent("POST v1/scenarios/clean-tables"));
-
-            t.Host.Close(t.Host.CreateOrder(t.Table2));
             Terminal.WaitFor(() => t.Sent("POST v1/scenarios/clean-tables").Count == 1);
             var cleanup = t.Sent("POST v1/scenarios/clean-tables")[0];
-            Assert.Equal(new[] { t.Table2.Id.ToString(), "WASHING_1" }, cleanup["destination_points"].AsArray().Select(p => (string)p));
+            Assert.Equal(new[] { t.Table1.Id.ToString(), "WASHING_1" }, cleanup["destination_points"].AsArray().Select(p => (string)p));
             Assert.True((bool)cleanup["is_auto"]);
-            // The cleanup is tracked once the plug-in polls it.
-            Terminal.WaitFor(() => t.Ne.Requests.SkipWhile(r => !r.StartsWith("POST v1/scenarios/clean-tables")).Any(r => r.StartsWith("GET v1/tasks/")));
+
+            // Two change events for a closed order before NE answers its cleanup.
+            var plain = t.Host.CreateOrder(t.Table2);
+            t.Host.Close(plain);
+            t.Host.Close(plain);
+            // The cleanup is tracked once the plug-in polls it: the QR task and two cleanups.
+            Terminal.WaitFor(() => t.Ne.Requests.Where(r => r.StartsWith("GET v1/tasks/")).Distinct().Count() == 3);
             t.Host.Close(t.Host.CreateOrder(t.Table2));
             Thread.Sleep(500);
-            Assert.Single(t.Sent("POST v1/scenarios/clean-tables"));
+            Assert.Equal(2, t.Sent("POST v1/scenarios/clean-tables").Count);
         }
 
         [Fact]

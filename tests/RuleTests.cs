@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Threading;
 using Resto.Front.Api.InMemory;
 using Resto.Front.Api.RennoZa.Properties;
@@ -94,6 +95,21 @@ namespace Resto.Front.Api.RennoZa.Tests
             var polls = t.Polls(taskId);
             Thread.Sleep(1000);
             Assert.Equal(polls, t.Polls(taskId));
+        }
+
+        [Fact]
+        public void PollingGoesOnLongAfterA429Pause()
+        {
+            using var t = new Terminal();
+            var taskId = t.SendMarketing();
+            // A 429 pause that ended about 24.8 days ago: the tick count wraps past it in a second.
+            var polling = typeof(RennoZa).GetField("polling", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(t.Plugin);
+            typeof(TaskPollingManager).GetField("throttledUntilTick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(polling, unchecked(Environment.TickCount + int.MinValue + 1000));
+            Thread.Sleep(1500);
+            var polls = t.Polls(taskId);
+            Thread.Sleep(1000);
+            Assert.True(t.Polls(taskId) > polls);
         }
 
         [Fact]
