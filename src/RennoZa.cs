@@ -117,9 +117,9 @@ namespace Resto.Front.Api.RennoZa
                 // The handler returns null after notifying the trigger manager, so it adds nothing
                 // of its own to cheque printing.
                 subscriptions.Push(PluginContext.Notifications.CashChequePrinting
-                    .Subscribe(_ =>
+                    .Subscribe(orderId =>
                     {
-                        triggers.OnBeforeDoCheque(_);
+                        triggers.OnBeforeDoCheque(orderId);
                         return null;
                     }));
 

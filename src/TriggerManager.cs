@@ -54,21 +54,21 @@ namespace Resto.Front.Api.RennoZa
         }
 
         public void OnNavigatingToPaymentScreen(
-            (IOrder, IPointOfSale, IOperationService, IViewManager, INavigatingToPaymentScreenOperationContext) ctx)
+            (IOrder order, IPointOfSale pos, IOperationService os, IViewManager vm, INavigatingToPaymentScreenOperationContext context) ctx)
         {
             try
             {
-                if (ctx.Item1 == null) return;
+                if (ctx.order == null) return;
 
                 // Only non-blank values are stored. A later blank value leaves the earlier entry
                 // for that order in place.
-                var additionalInfo = Convert.ToString(ctx.Item5?.ChequeAdditionalInfo);
+                var additionalInfo = Convert.ToString(ctx.context?.ChequeAdditionalInfo);
                 if (!string.IsNullOrWhiteSpace(additionalInfo))
-                    chequeAdditionalInfoByOrderId[ctx.Item1.Id] = additionalInfo;
+                    chequeAdditionalInfoByOrderId[ctx.order.Id] = additionalInfo;
             }
             catch (Exception ex)
             {
-                _logger.WarnOrder("Failed to capture cheque additional info for QR scenario", ctx.Item1, ex, nameof(OnNavigatingToPaymentScreen));
+                _logger.WarnOrder("Failed to capture cheque additional info for QR scenario", ctx.order, ex, nameof(OnNavigatingToPaymentScreen));
             }
         }
 
