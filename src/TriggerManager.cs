@@ -242,8 +242,7 @@ namespace Resto.Front.Api.RennoZa
 
         private static string BuildBillString(IOrder order)
         {
-            var itemsTxt = $"Счёт #{order.Number}\r\n\r\n" + GetItemsTxt(order);
-            return itemsTxt;
+            return $"Счёт #{order.Number}\r\n\r\n" + GetItemsTxt(order);
         }
 
         private static string GetItemsTxt(IOrder order)
@@ -273,33 +272,33 @@ namespace Resto.Front.Api.RennoZa
 
                 var orderCompoundItemProducts = items.Where(a => a is IOrderCompoundItem)
                                                      .Select(a => a as IOrderCompoundItem)
-                                                     .Where(orderItemProduct => !orderItemProduct.Deleted);
+                                                     .Where(compoundItem => !compoundItem.Deleted);
 
-                foreach (IOrderCompoundItem orderItemProduct in orderCompoundItemProducts)
+                foreach (IOrderCompoundItem compoundItem in orderCompoundItemProducts)
                 {
-                    if (orderItemProduct.PrimaryComponent != null)
+                    if (compoundItem.PrimaryComponent != null)
                     {
                         // Both halves of a compound item use the compound's Amount, while the
                         // price and sum come from each component.
-                        itemsTxt += orderItemProduct.PrimaryComponent.Product.Name + "\r\n" + orderItemProduct.PrimaryComponent.Price + " * " + orderItemProduct.Amount + " = " +
-                                    orderItemProduct.PrimaryComponent.ResultSum + "\r\n";
-                        var itemModifiers = orderItemProduct.PrimaryComponent.Modifiers.Where(a => a.Price > 0 && !a.Deleted);
+                        itemsTxt += compoundItem.PrimaryComponent.Product.Name + "\r\n" + compoundItem.PrimaryComponent.Price + " * " + compoundItem.Amount + " = " +
+                                    compoundItem.PrimaryComponent.ResultSum + "\r\n";
+                        var itemModifiers = compoundItem.PrimaryComponent.Modifiers.Where(a => a.Price > 0 && !a.Deleted);
 
                         foreach (IOrderModifierItem modifier in itemModifiers)
                             itemsTxt += modifier.Product.Name + "\r\n" + modifier.Price + " * " + modifier.Amount + " = " + modifier.ResultSum + "\r\n";
                     }
 
-                    if (orderItemProduct.SecondaryComponent != null)
+                    if (compoundItem.SecondaryComponent != null)
                     {
-                        itemsTxt += orderItemProduct.SecondaryComponent.Product.Name + "\r\n" + orderItemProduct.SecondaryComponent.Price + " * " + orderItemProduct.Amount + " = " +
-                                    orderItemProduct.SecondaryComponent.ResultSum + "\r\n";
-                        var itemModifiers = orderItemProduct.SecondaryComponent.Modifiers.Where(a => a.Price > 0 && !a.Deleted);
+                        itemsTxt += compoundItem.SecondaryComponent.Product.Name + "\r\n" + compoundItem.SecondaryComponent.Price + " * " + compoundItem.Amount + " = " +
+                                    compoundItem.SecondaryComponent.ResultSum + "\r\n";
+                        var itemModifiers = compoundItem.SecondaryComponent.Modifiers.Where(a => a.Price > 0 && !a.Deleted);
 
                         foreach (IOrderModifierItem modifier in itemModifiers)
                             itemsTxt += modifier.Product.Name + "\r\n" + modifier.Price + " * " + modifier.Amount + " = " + modifier.ResultSum + "\r\n";
                     }
 
-                    var commonModifiers = orderItemProduct.CommonModifiers.Where(a => a.Price > 0 && !a.Deleted);
+                    var commonModifiers = compoundItem.CommonModifiers.Where(a => a.Price > 0 && !a.Deleted);
 
                     foreach (IOrderModifierItem modifier in commonModifiers)
                         itemsTxt += modifier.Product.Name + "\r\n" + modifier.Price + " * " + modifier.Amount + " = " + modifier.ResultSum + "\r\n";
