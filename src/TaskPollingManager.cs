@@ -61,13 +61,12 @@ namespace Resto.Front.Api.RennoZa
             if (string.IsNullOrWhiteSpace(taskId))
                 return;
 
-            var now = DateTimeOffset.UtcNow;
             tasks[taskId] = new ActiveTask
             {
                 TaskId = taskId,
                 TaskType = taskType,
                 TablePoint = tablePoint,
-                StartedAt = now
+                StartedAt = DateTimeOffset.UtcNow
             };
         }
 
@@ -107,7 +106,7 @@ namespace Resto.Front.Api.RennoZa
                 if (until != 0)
                     Volatile.Write(ref throttledUntilTick, 0);
 
-                var now1 = DateTimeOffset.UtcNow;
+                var utcNow = DateTimeOffset.UtcNow;
                 // Works on a copy so removals during the loop do not affect the iteration.
                 var snapshot = tasks.Values.ToList();
                 if (snapshot.Count == 0)
@@ -117,7 +116,7 @@ namespace Resto.Front.Api.RennoZa
                 {
                     // Timed-out tasks are dropped without a final status request; with the 300000
                     // ms default that is 5 minutes after Track.
-                    if (now1 - t.StartedAt > TimeSpan.FromMilliseconds(config.TaskTimeoutMs))
+                    if (utcNow - t.StartedAt > TimeSpan.FromMilliseconds(config.TaskTimeoutMs))
                     {
                         tasks.TryRemove(t.TaskId, out _);
                         UiMessages.ToastError(
@@ -130,7 +129,7 @@ namespace Resto.Front.Api.RennoZa
                         var statusEnv = await ne.GetTaskStatusAsync(t.TaskId, CancellationToken.None)
                             .ConfigureAwait(false);
 
-                        var s = statusEnv?.Data;
+                        var taskStatus = statusEnv?.Data;
 
                         // After NO_SUCH_TASK_EXCEPTION the task is removed, but any returned data
                         // is still processed below.
@@ -144,20 +143,20 @@ namespace Resto.Front.Api.RennoZa
                             }
                         }
 
-                        if (s == null)
+                        if (taskStatus == null)
                             continue;
 
-                        var status = (s.Status ?? "").Trim().ToUpperInvariant();
+                        var status = (taskStatus.Status ?? "").Trim().ToUpperInvariant();
 
                         // Запоминаем робота из статуса (если есть) для дальнейших 429-ошибок
                         if (status == "IN_PROCESS")
                         {
                             // The stored entry is updated in place; a task that only appears in
                             // the snapshot (already removed) is skipped.
-                            if (s.Robot?.Id != null && tasks.TryGetValue(t.TaskId, out var tt))
+                            if (taskStatus.Robot?.Id != null && tasks.TryGetValue(t.TaskId, out var tracked))
                             {
-                                tt.RobotId = s.Robot.Id.Value;
-                                tt.RobotName = s.Robot.Alias ?? s.Robot.Sn ?? s.Robot.Model;
+                                tracked.RobotId = taskStatus.Robot.Id.Value;
+                                tracked.RobotName = taskStatus.Robot.Alias ?? taskStatus.Robot.Sn ?? taskStatus.Robot.Model;
                             }
                             continue;
                         }
@@ -167,8 +166,8 @@ namespace Resto.Front.Api.RennoZa
 
                         if (status == "FAILED")
                         {
-                            var who = DisplayRobotName(s.Robot);
-                            var code = string.IsNullOrWhiteSpace(s.ErrorCode) ? "UNKNOWN" : s.ErrorCode.Trim();
+                            var who = DisplayRobotName(taskStatus.Robot);
+                            var code = string.IsNullOrWhiteSpace(taskStatus.ErrorCode) ? "UNKNOWN" : taskStatus.ErrorCode.Trim();
                             UiMessages.ToastError(NeErrorCatalog.FormatError(who, t.TaskType, code));
                         }
                     }
