@@ -10,7 +10,7 @@ namespace Resto.Front.Api.RennoZa
         /// Only the first table of the order is used; an order with no tables gives null, so no
         /// robot scenario starts for it.
         /// </summary>
-        public static string TryGetTablePoint(Resto.Front.Api.Data.Orders.IOrder order)
+        public static string TryGetTablePoint(IOrder order)
         {
             var tableGuid = order.Tables.FirstOrDefault()?.Id;
             return tableGuid?.ToString();
